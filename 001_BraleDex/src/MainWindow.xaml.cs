@@ -1,0 +1,17 @@
+using Microsoft.UI.Xaml;
+
+namespace BraleDex
+{
+    public sealed partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            // AppTitleBar and RootFrame exist only after this call, so it runs first.
+            InitializeComponent();
+            ExtendsContentIntoTitleBar = true;
+            SetTitleBar(AppTitleBar);
+            AppWindow.SetIcon("Assets/AppIcon.ico");
+            RootFrame.Navigate(typeof(MainPage));
+        }
+    }
+}
