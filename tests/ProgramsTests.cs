@@ -10,7 +10,7 @@ namespace BraleDex.Tests;
 /// </summary>
 public class ProgramsTests
 {
-    private static readonly string RepoRoot = FindRepoRoot();
+    internal static readonly string RepoRoot = FindRepoRoot();
 
     private static string FindRepoRoot()
     {
