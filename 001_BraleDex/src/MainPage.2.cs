@@ -224,7 +224,7 @@ public sealed partial class MainPage : Page
     /// A missing key, a null, or a value of another JSON type gives the fallback instead of
     /// throwing.
     /// </summary>
-    private static string GetStringProperty(System.Text.Json.Nodes.JsonObject source, string key, string fallback)
+    private static string GetStringProperty(System.Text.Json.Nodes.JsonObject source, string key, string fallback = "")
     {
         try
         {
@@ -369,41 +369,6 @@ public sealed partial class MainPage : Page
         };
     }
 
-    /// <summary>
-    /// The two flags make overlapping calls a no-op. If the saved camera fails, it is cleared and
-    /// the default device (empty id) is tried once. A failure there propagates to the caller after
-    /// the flag is reset.
-    /// </summary>
-    private async Task EnsureCameraStartedAsync()
-    {
-        if (_cameraReady || _startingCamera)
-        {
-            return;
-        }
-
-        _startingCamera = true;
-        try
-        {
-            await StartCameraByGroupIdAsync(GetCurrentCameraGroupId());
-        }
-        catch
-        {
-            await CleanupFailedCameraStartAsync();
-            if (_cameraIndex != -1)
-            {
-                _settings.SetString("defaultCamera", "");
-                _settings.Save();
-                _cameraIndex = -1;
-                UpdateCameraIndexText();
-                await StartCameraByGroupIdAsync("");
-            }
-        }
-        finally
-        {
-            _startingCamera = false;
-        }
-    }
-
     private async Task CleanupFailedCameraStartAsync()
     {
         try
@@ -421,89 +386,6 @@ public sealed partial class MainPage : Page
             _mediaCapture = null;
             _previewFrameSource = null;
         }
-    }
-
-    private async Task StartCameraByGroupIdAsync(string groupId)
-    {
-        if (_cameraReady)
-        {
-            return;
-        }
-
-        _mediaCapture = new MediaCapture();
-        await _mediaCapture.InitializeAsync(new MediaCaptureInitializationSettings
-        {
-            StreamingCaptureMode = StreamingCaptureMode.Video,
-            MediaCategory = MediaCategory.Other,
-            VideoDeviceId = groupId,
-            PhotoCaptureSource = PhotoCaptureSource.VideoPreview
-        });
-
-        // Sources are preferred in this order: color preview, any preview, any color, then any
-        // source at all.
-        var frameSource = _mediaCapture.FrameSources.Values.FirstOrDefault(source =>
-            source.Info.MediaStreamType == MediaStreamType.VideoPreview &&
-            source.Info.SourceKind == MediaFrameSourceKind.Color)
-            ?? _mediaCapture.FrameSources.Values.FirstOrDefault(source =>
-                source.Info.MediaStreamType == MediaStreamType.VideoPreview)
-            ?? _mediaCapture.FrameSources.Values.FirstOrDefault(source =>
-                source.Info.SourceKind == MediaFrameSourceKind.Color)
-            ?? _mediaCapture.FrameSources.Values.FirstOrDefault();
-
-        if (frameSource is not null)
-        {
-            _previewFrameSource = frameSource;
-            AttachCameraPreviewPlayer();
-
-            // Recording uses a record stream when the device exposes one; otherwise it shares the
-            // preview source.
-            _recordingFrameSource = _mediaCapture.FrameSources.Values.FirstOrDefault(source =>
-                source.Info.MediaStreamType == MediaStreamType.VideoRecord &&
-                source.Info.SourceKind == MediaFrameSourceKind.Color)
-                ?? _mediaCapture.FrameSources.Values.FirstOrDefault(source =>
-                    source.Info.MediaStreamType == MediaStreamType.VideoRecord)
-                ?? frameSource;
-
-            _scanFrameReader = await _mediaCapture.CreateFrameReaderAsync(frameSource, MediaEncodingSubtypes.Bgra8);
-            _scanFrameReader.FrameArrived += ScanFrameReader_FrameArrived;
-            _ = await _scanFrameReader.StartAsync();
-
-            _cameraReady = true;
-            UpdateCameraIndexText();
-            return;
-        }
-
-        // With no usable source, the capture object is released and the throw lets
-        // EnsureCameraStartedAsync try its fallback.
-        _mediaCapture.Dispose();
-        _mediaCapture = null;
-        throw new InvalidOperationException("Camera không có frame source dùng được.");
-    }
-
-    private async Task StopPreviewAsync()
-    {
-        if (_scanFrameReader is not null)
-        {
-            // The handler is unhooked first so no frame handler runs against a reader being torn
-            // down. Errors from StopAsync are ignored so disposal still happens.
-            _scanFrameReader.FrameArrived -= ScanFrameReader_FrameArrived;
-            try
-            {
-                await _scanFrameReader.StopAsync();
-            }
-            catch
-            {
-            }
-            _scanFrameReader.Dispose();
-            _scanFrameReader = null;
-        }
-
-        DetachCameraPreviewPlayer();
-
-        _mediaCapture?.Dispose();
-        _mediaCapture = null;
-        _previewFrameSource = null;
-        _cameraReady = false;
     }
 
     private void DetachCameraPreviewPlayer()

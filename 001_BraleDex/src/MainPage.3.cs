@@ -70,38 +70,6 @@ namespace BraleDex
             }
         }
 
-        private async Task<StorageFolder> GetVideoRootFolderAsync()
-        {
-            var futureAccess = StorageApplicationPermissions.FutureAccessList;
-            if (futureAccess.ContainsItem(VideoRootFolderAccessToken))
-            {
-                try
-                {
-                    var token = await futureAccess.GetFolderAsync(VideoRootFolderAccessToken);
-                    // The saved folder is reused only while it still matches the configured path.
-                    // Otherwise the configured path wins.
-                    if (PathsEqual(token.Path, _settings.VideoPath))
-                        return token;
-                }
-                catch
-                {
-                    // The entry can no longer be resolved, so it is dropped. Later calls will then
-                    // skip it and go straight to the configured path.
-                    futureAccess.Remove(VideoRootFolderAccessToken);
-                }
-            }
-
-            // This creates the folder if it is missing, so opening it by path does not fail.
-            Directory.CreateDirectory(_settings.VideoPath);
-            return await StorageFolder.GetFolderFromPathAsync(_settings.VideoPath);
-        }
-
-        private async Task<StorageFolder> GetVideoSubfolderAsync(string folderName)
-        {
-            var root = await GetVideoRootFolderAsync();
-            return await root.CreateFolderAsync(folderName, CreationCollisionOption.OpenIfExists);
-        }
-
         private async Task LoadVideoThumbnailAsync(Image image, RecordedVideo video, uint requestedSize = 256)
         {
             // Thumbnails are a background UI detail, so we serialize their

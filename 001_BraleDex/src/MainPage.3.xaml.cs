@@ -160,7 +160,7 @@ public sealed partial class MainPage : Page
 
                 CameraSelect.SelectedIndex = 0;
                 CameraSelect.SelectionChanged += CameraSelect_SelectionChanged;
-                await StartCameraByGroupIdAsync(groups[0].Id);
+                await StartCameraPreviewAsync(groups[0].Id);
             }
             catch (UnauthorizedAccessException)
             {

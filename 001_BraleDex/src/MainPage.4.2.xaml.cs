@@ -161,10 +161,79 @@ namespace BraleDex
 
         private void SearchInput_TextChanged(object sender, TextChangedEventArgs e)
         {
+            // Each keystroke restarts the timer, so the list renders once typing pauses.
+            _videoSearchTimer.Stop();
+            _videoSearchTimer.Start();
+        }
+
+        private void VideoSearchTimer_Tick(object? sender, object e)
+        {
+            _videoSearchTimer.Stop();
             // The search text is trimmed so that surrounding spaces never affect the match or the
             // empty-state wording.
             _videoSearchText = SearchInput.Text.Trim();
+            _visibleVideoLimit = VideoPageSize;
             RenderVideosPage();
+        }
+
+        private void SetVideosLoadingState(bool loading)
+        {
+            VideosLoadingRing.IsActive = loading;
+            VideosLoadingRing.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
+            if (loading)
+            {
+                VideosStatusText.Text = "Đang tải danh sách video...";
+            }
+        }
+
+        /// <summary>
+        /// Shows the matching videos up to _visibleVideoLimit, as cards (grid) or rows (list), with
+        /// a button that shows VideoPageSize more when the list is cut.
+        /// </summary>
+        private void RenderVideosPage()
+        {
+            VideosList.Items.Clear();
+            List<RecordedVideo> matches = FilterVideos(_videoStore.Videos).ToList();
+            double itemWidth = _videosListViewMode ? Math.Max(360, VideosList.ActualWidth - 40) : 250;
+            foreach (RecordedVideo video in matches.Take(_visibleVideoLimit))
+            {
+                StackPanel layout = new() { Orientation = _videosListViewMode ? Orientation.Horizontal : Orientation.Vertical, Spacing = 10 };
+                layout.Children.Add(_videosListViewMode
+                    ? CreateRecentVideoThumbnail(video)
+                    : new Viewbox { Width = 226, Child = CreateRecentVideoThumbnail(video) });
+                StackPanel details = new() { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
+                details.Children.Add(new TextBlock { Text = video.Name, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+                details.Children.Add(new TextBlock
+                {
+                    Text = $"{video.CreatedAt:HH:mm dd/MM/yyyy} - {FormatDuration(video.DurationSeconds)} - {GetFileSizeText(video.Path)}",
+                    Foreground = new SolidColorBrush(Color.FromArgb(255, 107, 114, 128)),
+                    FontSize = 12
+                });
+                StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+                actions.Children.Add(CreateVideoActionButton("\uE768", "Mở video", video, OpenVideoButton_Click, false));
+                actions.Children.Add(CreateVideoActionButton("\uEDE1", "Xuất video", video, ExportVideoButton_Click, false));
+                actions.Children.Add(CreateVideoActionButton("\uE74D", "Xóa video", video, DeleteVideoButton_Click, true));
+                details.Children.Add(actions);
+                layout.Children.Add(details);
+                VideosList.Items.Add(new ListViewItem { Tag = video, Width = itemWidth, Padding = new Thickness(8), Content = layout });
+            }
+
+            if (matches.Count == 0)
+            {
+                VideosList.Items.Add(new ListViewItem { Content = CreateVideoEmptyState(), IsHitTestVisible = false });
+            }
+            else if (matches.Count > _visibleVideoLimit)
+            {
+                Button more = new() { Content = $"Xem thêm ({matches.Count - _visibleVideoLimit} video)", Style = (Style)Resources["SecondaryButtonStyle"] };
+                more.Click += (_, _) =>
+                {
+                    _visibleVideoLimit += VideoPageSize;
+                    RenderVideosPage();
+                };
+                VideosList.Items.Add(new ListViewItem { Width = itemWidth, Content = more });
+            }
+
+            VideosStatusText.Text = $"{Math.Min(matches.Count, _visibleVideoLimit)}/{matches.Count} video - tổng dung lượng {DiskSpaceService.FormatBytes(_totalVideoBytes)}";
         }
 
         private void SearchVideos_Click(object sender, RoutedEventArgs e)
@@ -223,11 +292,11 @@ namespace BraleDex
             }
         }
 
-        private async void ExportVideoButton_Click(object sender, RoutedEventArgs e)
+        private void ExportVideoButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button { Tag: RecordedVideo video })
             {
-                await ExportVideoAsync(video);
+                ExportVideo_Click(sender, e);
             }
         }
 
@@ -373,314 +442,6 @@ namespace BraleDex
             ContactEmailTextBlock.Text = _contactEmail;
             ContactZaloText.Text = "Nhắn tin Zalo";
             ContactMessengerText.Text = string.IsNullOrWhiteSpace(messenger) ? "Vendor Portal" : "Nhắn tin Messenger";
-        }
-
-        /// <summary>
-        /// Keys are tried in order and the first non-blank value wins, so earlier keys take
-        /// priority over alias keys.
-        /// </summary>
-        private static string FirstNonEmpty(JsonObject source, params string[] keys)
-        {
-            foreach (string key in keys)
-            {
-                string value = GetStringProperty(source, key, "");
-                if (!string.IsNullOrWhiteSpace(value))
-                {
-                    return value;
-                }
-            }
-            return "";
-        }
-
-        private static string NormalizeWebsiteUrl(string value)
-        {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return "https://vendor-portal.example";
-            }
-
-            string trimmed = value.Trim();
-            return trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                ? trimmed
-                : $"https://{trimmed.TrimStart('/')}";
-        }
-
-        private static string NormalizeZaloUrl(string value)
-        {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return "";
-            }
-
-            string trimmed = value.Trim();
-            // Only the digits are kept for a phone-style value, e.g. "0901 234 567" becomes
-            // "0901234567" before it is appended to the Zalo link.
-            string digits = new(trimmed.Where(char.IsDigit).ToArray());
-            if (!trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(digits))
-            {
-                return "";
-            }
-            return trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                ? trimmed
-                : $"https://zalo.me/{digits}";
-        }
-
-        private static string NormalizeMessengerUrl(string value)
-        {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return "https://m.me/VendorPortal";
-            }
-
-            string trimmed = value.Trim();
-            // Facebook links are returned unchanged, even without a scheme.
-            if (trimmed.Contains("facebook.com", StringComparison.OrdinalIgnoreCase))
-            {
-                return trimmed;
-            }
-            return trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                ? trimmed
-                : $"https://m.me/{trimmed.TrimStart('@', '/')}";
-        }
-
-        private static string DisplayWebsite(string url)
-        {
-            return url.Replace("https://", "", StringComparison.OrdinalIgnoreCase)
-                .Replace("http://", "", StringComparison.OrdinalIgnoreCase)
-                .TrimEnd('/');
-        }
-
-        private void ContactWebsite_Click(object sender, RoutedEventArgs e) => OpenExternal(_contactWebsiteUrl);
-
-        private void ContactEmail_Click(object sender, RoutedEventArgs e) => OpenExternal("mailto:" + _contactEmail);
-
-        private void ContactZalo_Click(object sender, RoutedEventArgs e)
-        {
-            if (!string.IsNullOrWhiteSpace(_contactZaloUrl))
-            {
-                OpenExternal(_contactZaloUrl);
-                return;
-            }
-
-            // With no Zalo URL, the button falls back to the website.
-            OpenExternal(_contactWebsiteUrl);
-        }
-
-        private void ContactMessenger_Click(object sender, RoutedEventArgs e) => OpenExternal(_contactMessengerUrl);
-
-        private void Renew_Click(object sender, RoutedEventArgs e) => OpenExternal(LicenseDashboardUrl);
-
-        private void AdminAddDevice_Click(object sender, RoutedEventArgs e) => OpenExternal(LicenseDashboardUrl);
-
-        /// <summary>
-        /// The calls run in order so that the license list is current before a selected license is
-        /// ensured and the cache is rendered; any failure stops the rest and shows the error.
-        /// </summary>
-        private async void RefreshAccount_Click(object sender, RoutedEventArgs e)
-        {
-            LicenseStatusText.Text = "Đang làm mới thông tin tài khoản và license...";
-            try
-            {
-                await _api.MemberInfoAsync();
-                await _api.MemberLicensesAsync();
-                await EnsureSelectedLicenseAsync();
-                HydrateAccountFromCache();
-                _activityStore.Add("account", "Đã làm mới tài khoản");
-            }
-            catch (Exception error)
-            {
-                LicenseStatusText.Text = "Không làm mới được tài khoản: " + error.Message;
-            }
-        }
-
-        private async void SelectLicenseButton_Click(object sender, RoutedEventArgs e)
-        {
-            // A button without a non-blank string Tag does nothing.
-            if (sender is Button { Tag: string licenseKey } && !string.IsNullOrWhiteSpace(licenseKey))
-            {
-                await UseLicenseAsync(licenseKey);
-            }
-        }
-
-        private async void ManualActivation_Click(object sender, RoutedEventArgs e)
-        {
-            // The account page is shown first so that the status text below is visible when this
-            // is triggered from another page.
-            if (AccountPage.Visibility != Visibility.Visible)
-            {
-                ShowPage(AccountPage);
-            }
-
-            string licenseKey = ManualLicenseKeyInput.Text.Trim();
-            if (string.IsNullOrWhiteSpace(licenseKey))
-            {
-                licenseKey = _settings.GetString("selectedLicenseKey", "");
-            }
-
-            if (string.IsNullOrWhiteSpace(licenseKey))
-            {
-                LicenseStatusText.Text = "Nhập license hoặc nhấn Đổi license để lấy license từ tài khoản.";
-                return;
-            }
-
-            LicenseStatusText.Text = "Đang kích hoạt license...";
-            try
-            {
-                // An empty input box means the key came from the saved selection, so the manual
-                // activation call is skipped and treated as successful; only the device activation
-                // below runs in that case.
-                JsonObject manual = string.IsNullOrWhiteSpace(ManualLicenseKeyInput.Text)
-                    ? new JsonObject { ["success"] = true }
-                    : await _api.LicenseActivateManualAsync(licenseKey);
-                // Only an explicit false stops here; a missing "success" field falls through to
-                // device activation.
-                if (manual["success"]?.GetValue<bool>() == false)
-                {
-                    LicenseStatusText.Text = GetStringProperty(manual, "message", "Kích hoạt license thủ công thất bại.");
-                    return;
-                }
-
-                JsonObject activate = await _api.LicenseActivateAsync(licenseKey, null);
-                // Either an explicit success flag or a response the client judges valid counts as
-                // activated; the follow-up check refreshes the cached license state before the
-                // account view is rebuilt from cache.
-                if ((activate["success"]?.GetValue<bool>() ?? false) || IxroVexApiClient.IsValidResponse(activate))
-                {
-                    await _api.LicenseCheckAsync(licenseKey);
-                    _activityStore.Add("license", "Đã kích hoạt license");
-                    HydrateAccountFromCache();
-                    return;
-                }
-
-                LicenseStatusText.Text = GetStringProperty(activate, "message", "Thiết bị chưa kích hoạt được license.");
-            }
-            catch (Exception error)
-            {
-                LicenseStatusText.Text = "Không kích hoạt được license: " + error.Message;
-            }
-        }
-
-        private async void ChangeLicense_Click(object sender, RoutedEventArgs e)
-        {
-            ShowPage(AccountPage);
-            LicenseStatusText.Text = "Đang tải danh sách license...";
-            try
-            {
-                JsonObject response = await _api.MemberLicensesAsync();
-                // Only licenses that are currently usable are offered; an empty list shows a
-                // message and refreshes the account view without opening the dialog.
-                List<JsonObject> licenses = IxroVexApiClient.GetLicensesNode(response)
-                    .OfType<JsonObject>()
-                    .Where(IsLicenseCurrentlyUsable)
-                    .ToList();
-                if (licenses.Count == 0)
-                {
-                    LicenseStatusText.Text = "Tài khoản chưa có license khả dụng.";
-                    HydrateAccountFromCache();
-                    return;
-                }
-
-                string selected = await ShowLicenseSelectionDialogAsync(licenses);
-                // A blank result means the dialog was closed with the cancel button.
-                if (!string.IsNullOrWhiteSpace(selected))
-                {
-                    await UseLicenseAsync(selected);
-                }
-            }
-            catch (Exception error)
-            {
-                LicenseStatusText.Text = "Không tải được license: " + error.Message;
-            }
-        }
-
-        private void Upgrade_Click(object sender, RoutedEventArgs e) => OpenExternal(BuyPackageUrl);
-
-        private async Task UseLicenseAsync(string licenseKey)
-        {
-            LicenseStatusText.Text = "Đang đổi license và kiểm tra kích hoạt...";
-            // The key is saved before any server call, so it stays selected even if the check or
-            // activation below throws; the exception goes to the calling handler.
-            _settings.SetString("selectedLicenseKey", licenseKey.Trim());
-            _settings.Save();
-
-            JsonObject check = await _api.LicenseCheckAsync(licenseKey);
-            // Activation is retried only when the check failed because this device is not
-            // registered; any other failure is left as is and reported through the activity text.
-            if (!IxroVexApiClient.IsValidResponse(check) && IsDeviceNotRegistered(check))
-            {
-                await _api.LicenseActivateAsync(licenseKey, null);
-                check = await _api.LicenseCheckAsync(licenseKey);
-            }
-
-            _activityStore.Add("license", IxroVexApiClient.IsValidResponse(check) ? "Đã đổi license" : "Đổi license cần kiểm tra lại");
-            HydrateAccountFromCache();
-        }
-
-        /// <summary>
-        /// Returns the key of the clicked license, or an empty string when the dialog is dismissed.
-        /// The only dialog button is the cancel button; choosing a license hides the dialog from
-        /// the row's click handler.
-        /// </summary>
-        private async Task<string> ShowLicenseSelectionDialogAsync(IReadOnlyList<JsonObject> licenses)
-        {
-            string selectedKey = "";
-            ContentDialog dialog = new()
-            {
-                XamlRoot = XamlRoot,
-                Title = "Chọn license",
-                PrimaryButtonText = "Hủy",
-                DefaultButton = ContentDialogButton.Primary
-            };
-
-            StackPanel panel = new() { Spacing = 10 };
-            foreach (JsonObject license in licenses)
-            {
-                string key = GetStringProperty(license, "license_key", "");
-                // The display code falls back to the license key when the license has no code.
-                string code = GetStringProperty(license, "license_code", key);
-                string status = IsLicenseCurrentlyUsable(license) ? "Còn sử dụng" : "Hết hạn";
-                string expiry = FormatLicenseExpiry(license);
-                string packageDays = GetLicenseDaysText(license);
-                Button button = new()
-                {
-                    Tag = key,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    Padding = new Thickness(14, 12, 14, 12),
-                    Background = new SolidColorBrush(Color.FromArgb(255, 248, 250, 252)),
-                    BorderBrush = new SolidColorBrush(Color.FromArgb(255, 226, 232, 240)),
-                    BorderThickness = new Thickness(1),
-                    Content = new StackPanel
-                    {
-                        Spacing = 4,
-                        Children =
-                        {
-                            new TextBlock { Text = code, Foreground = Accent(), FontWeight = FontWeights.SemiBold },
-                            new TextBlock { Text = $"{status} - Còn lại {expiry}", Foreground = Mute(), FontSize = 12 },
-                            new TextBlock { Text = $"Gói: {packageDays}", Foreground = Mute(), FontSize = 12 }
-                        }
-                    }
-                };
-                // The captured key is written before Hide, so ShowAsync has already returned with
-                // the value set by the time the method reads selectedKey.
-                button.Click += (_, _) =>
-                {
-                    selectedKey = key;
-                    dialog.Hide();
-                };
-                panel.Children.Add(button);
-            }
-
-            dialog.Content = new ScrollViewer
-            {
-                Width = 520,
-                MaxHeight = 520,
-                VerticalScrollMode = ScrollMode.Auto,
-                HorizontalScrollMode = ScrollMode.Disabled,
-                Content = panel
-            };
-
-            await dialog.ShowAsync();
-            return selectedKey;
         }
     }
 }

@@ -1,4 +1,3 @@
-using BraleDex.Licensing;
 using BraleDex.Services;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -36,52 +35,6 @@ namespace BraleDex
 {
     public sealed partial class MainPage : Page
     {
-        private async void BrowseVideoFolderButton_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                var picker = new FolderPicker();
-                // FolderPicker throws if FileTypeFilter is empty, so a wildcard is added even
-                // though only folders are picked.
-                picker.FileTypeFilter.Add("*");
-
-                // WinUI 3 desktop: cần khởi tạo picker với HWND của cửa sổ đang chạy.
-                var currentWindow = App.MainWindowInstance;
-                // Without a window the picker is used without a window handle; any exception it
-                // throws is caught below and shown as a toast.
-                if (currentWindow != null)
-                {
-                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(currentWindow));
-                }
-
-                var folder = await picker.PickSingleFolderAsync();
-                // A null folder means the user cancelled, and the settings stay untouched.
-                if (folder != null)
-                {
-                    // OpenIfExists lets an existing folder be reused without failing and keeps its
-                    // contents.
-                    await folder.CreateFolderAsync("videos", CreationCollisionOption.OpenIfExists);
-                    await folder.CreateFolderAsync("images", CreationCollisionOption.OpenIfExists);
-
-                    // The subfolders are created before registering, so a folder where creation
-                    // fails is never stored. AddOrReplace overwrites the previous pick under the
-                    // same token and keeps access across launches.
-                    StorageApplicationPermissions.FutureAccessList.AddOrReplace(
-                        VideoRootFolderAccessToken,
-                        folder);
-
-                    VideoPathDisplay.Text = folder.Path;
-                    SettingsStatusText.Text = "";
-                    // The choice only takes effect after the user saves the settings.
-                    ShowToast("Đã chọn thư mục", "Nhấn Lưu cài đặt để áp dụng.", true);
-                }
-            }
-            catch (Exception ex)
-            {
-                SettingsStatusText.Text = "";
-                ShowToast("Không mở được thư mục", ex.Message, false);
-            }
-        }
         private async Task ShowInfoDialogAsync(string title, string message)
         {
             var dialog = new ContentDialog

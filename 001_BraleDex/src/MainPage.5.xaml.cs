@@ -133,7 +133,7 @@ public sealed partial class MainPage : Page
 
                 if (!_cameraReady || _mediaCapture == null)
                 {
-                    await EnsureCameraStartedAsync();
+                    await StartCameraAsync();
                 }
 
                 // This is checked again because the start attempt may have failed. It also refuses

@@ -130,13 +130,13 @@ public sealed partial class MainPage : Page
                 videoPersisted = true;
                 finishedAt = DateTimeOffset.Now;
                 EnterPostRecordingProcessingState();
-                SetCameraStatus(_resourceLoader.GetString("CameraStoppedFinalizing"), loading: true, _resourceLoader.GetString("CameraStateProcessing"));
+                SetCameraStatus(_resourceLoader.GetString("CameraStoppedFinalizing"), ok: true, _resourceLoader.GetString("CameraStateProcessing"));
                 var timestampRenderError = "";
                 if (_settings.GetBool("showVideoTimestamp", false))
                 {
                     try
                     {
-                        SetCameraStatus(_resourceLoader.GetString("CameraStoppedTimestampProcessing"), loading: true, _resourceLoader.GetString("CameraStateProcessing"));
+                        SetCameraStatus(_resourceLoader.GetString("CameraStoppedTimestampProcessing"), ok: true, _resourceLoader.GetString("CameraStateProcessing"));
                         var codeForTimestamp = _scannedCodes.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item)) ?? string.Empty;
                         var watermarkPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Square44x44Logo.png");
                         // The stamped file replaces the session file. On failure the unstamped
@@ -173,7 +173,7 @@ public sealed partial class MainPage : Page
                     // thumbnail path empty.
                     thumbPath = _pendingScanThumbnail is not null
                         ? await SaveThumbnailAsync(file.DisplayName, _pendingScanThumbnail)
-                        : await SaveThumbnailAsync(file.DisplayName);
+                        : await TryCapturePreviewImageAsync(file.DisplayName);
                 }
                 catch
                 {
@@ -200,7 +200,7 @@ public sealed partial class MainPage : Page
                 SetCameraStatus(string.IsNullOrWhiteSpace(timestampRenderError)
                     ? $"Đã lưu video: {file.Path}"
                     : $"Đã lưu video nhưng chưa chèn được ngày giờ: {timestampRenderError}",
-                    loading: string.IsNullOrWhiteSpace(timestampRenderError), null);
+                    ok: string.IsNullOrWhiteSpace(timestampRenderError), null);
                 return true;
             }
             catch (Exception ex)
@@ -217,7 +217,7 @@ public sealed partial class MainPage : Page
                     {
                     }
 
-                    SetCameraStatus($"Video đã được lưu nhưng chưa cập nhật đầy đủ danh sách: {ex.Message}", loading: false, null);
+                    SetCameraStatus($"Video đã được lưu nhưng chưa cập nhật đầy đủ danh sách: {ex.Message}", ok: false, null);
                     return true;
                 }
                 // The file was finalized but is empty or unreadable, so it is deleted and the
@@ -233,13 +233,13 @@ public sealed partial class MainPage : Page
                     }
 
                     ResetRecordingSessionState();
-                    SetCameraStatus($"Không lưu được video: {ex.Message}. Vui lòng quay lại.", loading: false, null);
+                    SetCameraStatus($"Không lưu được video: {ex.Message}. Vui lòng quay lại.", ok: false, null);
                     return false;
                 }
 
                 // Not finalized: session state is kept and the button re-enabled so stopping can
                 // be retried.
-                SetCameraStatus($"Không hoàn tất video: {ex.Message}. Hãy thử nhấn Kết thúc lại.", loading: false, null);
+                SetCameraStatus($"Không hoàn tất video: {ex.Message}. Hãy thử nhấn Kết thúc lại.", ok: false, null);
                 StopRecordButton.IsEnabled = true;
                 return false;
             }

@@ -282,7 +282,7 @@ namespace BraleDex
                 : Windows.UI.Color.FromArgb(255, 220, 38, 38);
             // A valid license that is warning or expired keeps the green palette. Here only the
             // badge text signals the expiry.
-            if ((expiryLevel == LicenseExpiryLevel.Warning || expiryLevel == LicenseExpiryLevel.Expired) && valid)
+            if ((expiryLevel == LicenseExpiryLevel.Warning || expiryLevel == LicenseExpiryLevel.Critical) && valid)
             {
                 background = Windows.UI.Color.FromArgb(255, 236, 253, 245);
                 border = Windows.UI.Color.FromArgb(255, 167, 243, 208);

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BraleDex.Services;
-using CoreFormDecode = global::CoreEngine.FormDecode;
-using CoreVideoCapture = global::CoreEngine.APP.VideoCapture;
 using ZXing;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
@@ -16,7 +14,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Dispatching;
 using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Net.Http;
@@ -26,7 +23,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Resources;
 
-using CoreSymbol = global::CoreEngine.Models.Symbol;
 using Windows.UI;
 using Windows.Storage;
 using Windows.Storage.Streams;
@@ -231,50 +227,6 @@ public sealed partial class MainPage : Page
         }
         _activityStore.Add("license", IxroVexApiClient.IsValidResponse(check) ? "Đã đổi license" : "Đổi license cần kiểm tra lại");
         HydrateAccountFromCache();
-    }
-
-    /// <summary>
-    /// Returns a key only when the primary button is pressed with a row selected whose key is
-    /// non-empty. Nothing selected, "Để sau", or closing returns null.
-    /// </summary>
-    private async Task<string?> ShowLicenseSelectionDialogAsync(IReadOnlyList<JsonObject> licenses)
-    {
-        var list = new ListView
-        {
-            SelectionMode = ListViewSelectionMode.Single,
-            MaxHeight = 360
-        };
-
-        foreach (var license in licenses)
-        {
-            var item = new ListViewItem
-            {
-                Tag = GetStringProperty(license, "license_key"),
-                Content = CreateLicenseDialogItem(license)
-            };
-            list.Items.Add(item);
-        }
-
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = "Chọn license",
-            Content = list,
-            PrimaryButtonText = "Dùng license này",
-            SecondaryButtonText = "Để sau",
-            DefaultButton = ContentDialogButton.Primary
-        };
-
-        string? selectedKey = null;
-        dialog.PrimaryButtonClick += (_, _) =>
-        {
-            if (list.SelectedItem is not ListViewItem item || item.Tag is not string key || string.IsNullOrWhiteSpace(key))
-                return;
-            selectedKey = key;
-        };
-
-        var result = await dialog.ShowAsync();
-        return result == ContentDialogResult.Primary ? selectedKey : null;
     }
 
     private FrameworkElement CreateLicenseDialogItem(JsonObject license)
@@ -598,6 +550,24 @@ public sealed partial class MainPage : Page
         throw new IOException("Không truy cập được thư mục video đã cấu hình.", lastAccessError);
     }
 
+    private string GetConfiguredVideoRootPath() => _settings.VideoPath;
+
+    // A picked folder can be used by path only when it is a real rooted file-system folder.
+    private static bool HasPickerPathAccess(string path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathRooted(path);
+
+    private static async Task<bool> IsAccessibleFolderAsync(string path)
+    {
+        try
+        {
+            await StorageFolder.GetFolderFromPathAsync(path);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     /// <summary>
     /// Each candidate is created if needed and saved as VideoPath before returning, so switching to
     /// the fallback folder is persisted. The error from the last failing candidate is wrapped.
@@ -720,6 +690,43 @@ public sealed partial class MainPage : Page
         ShowToast("Đã lưu cài đặt", videoRefreshError?.Message ?? qualityMessage, videoRefreshError is null);
     }
 
+    /// <summary>
+    /// The store is created without loading, so the index, recovery and retention run here, off
+    /// the UI thread. Errors reach whoever awaits _initialVideoLoadTask.
+    /// </summary>
+    private async Task LoadInitialVideoStoreAsync()
+    {
+        await Task.Run(() =>
+        {
+            _videoStore.Load();
+            RefreshVideoMetrics();
+        });
+        _videoStoreLoaded = true;
+    }
+
+    /// <summary>
+    /// Reloads after the settings are saved, since the folder and retention may have changed.
+    /// Errors reach the caller.
+    /// </summary>
+    private async Task ReloadVideoStoreAsync()
+    {
+        _isRefreshingVideos = true;
+        try
+        {
+            await Task.Run(() =>
+            {
+                _videoStore.Load();
+                RefreshVideoMetrics();
+            });
+            RenderVideosPage();
+            RenderRecentVideos();
+        }
+        finally
+        {
+            _isRefreshingVideos = false;
+        }
+    }
+
     private void RefreshVideoMetrics()
     {
         _totalVideoBytes = CalculateTotalVideoBytes();
@@ -794,4 +801,170 @@ public sealed partial class MainPage : Page
         ToastNotification.IsOpen = true;
         _toastTimer.Start();
     }
+        private void ToastTimer_Tick(object? sender, object e)
+        {
+            _toastTimer.Stop();
+            ToastNotification.IsOpen = false;
+        }
+        private void UpdateSliderLabels()
+        {
+            if (ImageQualityValue != null)
+            {
+                ImageQualityValue.Text = $"{Math.Round(ImageQualitySlider.Value * 100)}%";
+            }
+
+            if (VideoBitrateValue != null)
+            {
+                VideoBitrateValue.Text = $"{Math.Round(VideoBitrateSlider.Value)} Mbps";
+            }
+        }
+        private void UpdateHotkeyBadges()
+        {
+            // The settings are reloaded from storage so the badges show the persisted hotkeys
+            // rather than unsaved edits.
+            _settings.Load();
+            if (CanUseRecordingHotkeys())
+            {
+                StartHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStart", " "));
+                StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 146, 64, 14));
+                StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+                StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 253, 215, 170));
+
+                StopHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStop", "Enter"));
+                StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 153, 27, 27));
+                StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+                StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 254, 202, 202));
+            }
+            else
+            {
+                StartHotkeyBadgeText.Text = "Tắt";
+                StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
+                StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
+                StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
+
+                StopHotkeyBadgeText.Text = "Tắt";
+                StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
+                StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
+                StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
+            }
+        }
+        
+        private void UpdateVideoQualityOptions()
+        {
+            // The current selection is read before the labels are rewritten. When nothing is
+            // selected, the stored setting is used instead.
+            var savedValue = GetSelectedTagString(VideoQualitySelect, _settings.GetInt("videoQuality", MaxRecordingQuality).ToString());
+            var licenseLimit = GetLicenseMaxQuality();
+            var cameraLimit = _cameraReady ? _cameraMaxQuality : MaxRecordingQuality;
+
+            foreach (var item in VideoQualitySelect.Items.OfType<ComboBoxItem>())
+            {
+                // Items whose tag is not a number are left unchanged.
+                if (!int.TryParse(item.Tag?.ToString(), out var quality)) continue;
+
+                var reasons = new List<string>();
+                if (quality > cameraLimit) reasons.Add("camera không hỗ trợ");
+                if (quality > licenseLimit) reasons.Add("cần nâng cấp license");
+                item.IsEnabled = reasons.Count == 0;
+                item.Content = reasons.Count == 0
+                    ? FormatQualityLabel(quality)
+                    : $"{FormatQualityLabel(quality)} - {string.Join(", ", reasons)}";
+            }
+
+            SelectByTag(VideoQualitySelect, savedValue);
+            // If the previous choice is now above a limit, the selection falls to the highest
+            // value both the camera and the license allow.
+            if (VideoQualitySelect.SelectedItem is ComboBoxItem selected && !selected.IsEnabled)
+            {
+                var fallback = Math.Min(cameraLimit, licenseLimit);
+                SelectByTag(VideoQualitySelect, fallback.ToString());
+            }
+        }
+        private static string FormatHotkey(string hotkey)
+        {
+            // A value that matches no known hotkey option is shown as Space.
+            return GetHotkeyOption(hotkey)?.Label ?? "Space";
+        }
+        private void PopulateHotkeyComboBoxes()
+        {
+            PopulateHotkeyComboBox(HotkeyStartSelect);
+            PopulateHotkeyComboBox(HotkeyStopSelect);
+        }
+        private static void PopulateHotkeyComboBox(ComboBox comboBox)
+        {
+            // The items are added only once, so repeated loads of the settings do not duplicate
+            // the options.
+            if (comboBox.Items.Count > 0) return;
+            foreach (var option in HotkeyOptions)
+            {
+                comboBox.Items.Add(new ComboBoxItem { Content = option.Label, Tag = option.Value });
+            }
+        }
+
+        /// <summary>
+        /// When no tag matches, the first item is selected, or nothing if the box is empty, so a
+        /// stale stored value never leaves the selection unchanged.
+        /// </summary>
+        private static void SelectByTag(ComboBox comboBox, string tag)
+        {
+            foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
+            {
+                if ((item.Tag?.ToString() ?? "") == tag)
+                {
+                    comboBox.SelectedItem = item;
+                    return;
+                }
+            }
+
+            comboBox.SelectedIndex = comboBox.Items.Count > 0 ? 0 : -1;
+        }
+
+        private static string GetSelectedTagString(ComboBox comboBox, string fallback)
+        {
+            return (comboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? fallback;
+        }
+
+        private static int GetSelectedTagInt(ComboBox comboBox, int fallback)
+        {
+            // A tag that is missing or not numeric returns the fallback.
+            return int.TryParse(GetSelectedTagString(comboBox, fallback.ToString()), out var value) ? value : fallback;
+        }
+
+        private void ShowLoginError(string message)
+        {
+            LoginErrorText.Text = message;
+            LoginErrorBox.Visibility = Visibility.Visible;
+        }
+
+        private void HideLoginError()
+        {
+            LoginErrorText.Text = "";
+            LoginErrorBox.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Only timeout and connection failures, matched by their message text, are replaced with a
+        /// network hint. All other errors are shown as they are.
+        /// </summary>
+        private static string ToFriendlyLoginError(Exception ex)
+        {
+            var message = ex.Message;
+            var lower = message.ToLowerInvariant();
+
+            if (lower.Contains("timed out") ||
+                lower.Contains("connection attempt failed") ||
+                lower.Contains("failed to respond"))
+            {
+                return "Không thể kết nối tới máy chủ IxroVex. Vui lòng kiểm tra mạng rồi thử lại.";
+            }
+
+            return message;
+        }
+        private static IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong)
+        {
+            // An 8-byte IntPtr means a 64-bit process, which uses the pointer-sized entry point.
+            // The 32-bit path narrows the value to int.
+            if (IntPtr.Size == 8) return SetWindowLongPtr64(hWnd, index, newLong);
+            return new IntPtr(SetWindowLong32(hWnd, index, newLong.ToInt32()));
+        }
 }

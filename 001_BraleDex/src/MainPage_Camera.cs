@@ -15,7 +15,6 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI;
 using WinRT.Interop;
-using BraleDex.Helpers;
 using BraleDex.Services;
 using ZXing;
 using ZXing.Common;
@@ -80,7 +79,7 @@ public sealed partial class MainPage
         SetCameraStatus("Đang đổi camera...", true);
         try
         {
-            await StartCameraByGroupIdAsync(selectedItem.Tag.ToString() ?? "");
+            await StartCameraPreviewAsync(selectedItem.Tag.ToString() ?? "");
         }
         catch (Exception ex)
         {
@@ -108,7 +107,7 @@ public sealed partial class MainPage
         SetCameraStatus("Đang đổi khung " + _selectedAspectRatio + "...", true);
         try
         {
-            await StartCameraByGroupIdAsync(selectedItem.Tag.ToString() ?? "");
+            await StartCameraPreviewAsync(selectedItem.Tag.ToString() ?? "");
         }
         catch (Exception ex)
         {

@@ -3,8 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using BraleDex.Helpers;
-using BraleDex.Models;
 using BraleDex.Services;
 using System.Runtime.InteropServices;
 using Windows.Foundation;
@@ -23,49 +21,6 @@ public sealed partial class MainPage
     private async void StartRecord_Click(object sender, RoutedEventArgs e)
     {
         await StartRecordingAsync(RecordingStartSource.Button);
-    }
-
-    private async Task StartRecordingAsync(RecordingStartSource source)
-    {
-        if (_isRecording)
-        {
-            return;
-        }
-
-        // The licence is checked before any file is created, so an invalid licence leaves no files
-        // behind.
-        var isLicenseValid = await ValidateLicenseForRecordingAsync();
-        if (!isLicenseValid)
-        {
-            ResetFailedAutoScanStart(source);
-            return;
-        }
-
-        // The file is created and the thumbnail saved before Start. A failed Start goes through
-        // CleanupFailedRecordingStartAsync, which deletes the recording file.
-        _recording = new ScreenRecorder(CapturePicker.GetWindowIdForVisualFromElement(CameraPreviewUiElement));
-        var baseName = BuildRecordingBaseName();
-        _stopAfterNextScanCode = null;
-        _recordingFile = await _videoStore.CreateRecordingFileAsync(baseName);
-        _recordingFile.ThumbnailPath = await SaveThumbnailAsync(baseName);
-        if (!_recording.Start(_recordingFile.Path))
-        {
-            await CleanupFailedRecordingStartAsync();
-            ResetFailedAutoScanStart(source);
-            SetCameraStatus("Record bị chặn trên hệ thống này.", false);
-            return;
-        }
-
-        _isRecording = true;
-        _recordingStartedAt = DateTimeOffset.Now;
-        RecordingTimerText.Text = "REC 00:00";
-        RecordingOverlay.Visibility = Visibility.Visible;
-        _recordingTimer.Start();
-        StartRecordButton.IsEnabled = false;
-        StopRecordButton.IsEnabled = true;
-        AttachCameraPreviewPlayer();
-        SetCameraStatus("Đang record...", true);
-        PlaySound("scan.wav", ref _scanSoundPlayer);
     }
 
     private void ResetFailedAutoScanStart(RecordingStartSource source)
@@ -87,12 +42,7 @@ public sealed partial class MainPage
 
     private async Task CleanupFailedRecordingStartAsync()
     {
-        _recording?.Dispose();
-
-        if (_recordingFile is not null)
-        {
-            await _videoStore.DeleteAsync(_recordingFile);
-        }
+        await DisposeRecordingAsync();
 
         _recording = null;
         _recordingFile = null;
@@ -100,7 +50,6 @@ public sealed partial class MainPage
         RecordingOverlay.Visibility = Visibility.Collapsed;
         StartRecordButton.IsEnabled = true;
         StopRecordButton.IsEnabled = false;
-        StopHotkeyOverlay.Visibility = Visibility.Collapsed;
     }
 
     private async Task<bool> ValidateLicenseForRecordingAsync()
@@ -134,7 +83,7 @@ public sealed partial class MainPage
 
     private async void StopRecord_Click(object sender, RoutedEventArgs e)
     {
-        await StopRecordingAsync();
+        await StopRecordingCoreAsync();
     }
 
     private void RegisterRecordingHotkeys()
@@ -397,7 +346,7 @@ public sealed partial class MainPage
         if (_isRecording && HotkeyMatches(key, _settings.GetString("hotkeyStop", "Enter")))
         {
             Interlocked.Exchange(ref _lastHotkeyHandledTicks, now);
-            _ = StopRecordingAsync();
+            _ = StopRecordingCoreAsync();
             return true;
         }
 
@@ -474,7 +423,7 @@ public sealed partial class MainPage
 
     private async Task StopRecordingFromScanAsync(string triggerCode)
     {
-        var stopped = await StopRecordingAsync();
+        var stopped = await StopRecordingCoreAsync();
         if (!stopped)
         {
             // Recording continues after a failed stop, so the gate is started again with the same
@@ -521,50 +470,6 @@ public sealed partial class MainPage
         if (_isRecording)
         {
             await StopRecordingFromScanAsync(triggerCode);
-        }
-    }
-
-    private async Task<bool> StopRecordingAsync()
-    {
-        if (!_isRecording)
-        {
-            // "Not recording" counts as stopped, so StopRecordingFromScanAsync does not restart
-            // the gate.
-            return true;
-        }
-
-        // _isRecording is cleared before the flush is awaited, so stop requests that arrive during
-        // the flush return at once.
-        EnterPostRecordingProcessingState();
-
-        try
-        {
-            SetCameraStatus("Đang lưu video...", true);
-            if (await _recording!.StopAndFlushAsync())
-            {
-                ResetRecordingSessionState();
-                SetCameraStatus("Đã lưu video", false);
-                PlaySound("done.wav", ref _doneSoundPlayer);
-                return true;
-            }
-
-            SetCameraStatus("Windows basic record chưa flush file xong. Hãy record ngắn lại và đợi vài giây.", false, _resourceLoader.GetString("CameraStateRecording"));
-            // After a failed flush, the recording state comes back with _recording and
-            // _recordingFile kept, so stopping can be tried again.
-            _isRecording = true;
-            RecordingOverlay.Visibility = Visibility.Visible;
-            _recordingTimer.Start();
-            StopRecordButton.IsEnabled = true;
-            return false;
-        }
-        catch (Exception ex)
-        {
-            SetCameraStatus("Lỗi khi dừng quay: " + ex.Message, false, _resourceLoader.GetString("CameraStateRecording"));
-            _isRecording = true;
-            RecordingOverlay.Visibility = Visibility.Visible;
-            _recordingTimer.Start();
-            StopRecordButton.IsEnabled = true;
-            return false;
         }
     }
 

@@ -76,7 +76,7 @@ public sealed class SettingsStore
             return fallback;
         }
     }
-    public bool GetBool(string key, bool fallback)
+    public bool GetBool(string key, bool fallback = false)
     {
         try
         {
