@@ -29,7 +29,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.UI;
 using WinRT.Interop;
-using BarcodeReader = ZXing.Windows.Compatibility.BarcodeReader;
 using BarcodeFormat = ZXing.BarcodeFormat;
 
 namespace BraleDex;
