@@ -71,7 +71,7 @@ def generate(path):
         elif name:
             fields.append(f"internal {element_type} {name};")
             var = name
-        else:
+        elif any(split(a)[1] in EVENTS for a in element.attrib):
             counter[0] += 1
             var = f"element{counter[0]}"
             body.append(f"{element_type} {var} = null;")
