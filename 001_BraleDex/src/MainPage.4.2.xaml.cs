@@ -294,7 +294,7 @@ namespace BraleDex
 
         private void ExportVideoButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button { Tag: RecordedVideo video })
+            if (sender is Button { Tag: RecordedVideo })
             {
                 ExportVideo_Click(sender, e);
             }
