@@ -133,7 +133,11 @@ namespace BraleDex
             var imageFile = await imageFolder.CreateFileAsync(baseName + ".jpg", CreationCollisionOption.GenerateUniqueName);
             await using (var stream = await imageFile.OpenStreamForWriteAsync())
             {
-                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream.AsRandomAccessStream());
+                var encoderOptions = new BitmapPropertySet
+                {
+                    { "ImageQuality", new BitmapTypedValue((float)_settings.GetDouble("imageQuality", 0.9), Windows.Foundation.PropertyType.Single) }
+                };
+                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream.AsRandomAccessStream(), encoderOptions);
                 encoder.SetSoftwareBitmap(thumbnail);
                 const uint maxWidth = 1280;
                 encoder.BitmapTransform.ScaledWidth = maxWidth;

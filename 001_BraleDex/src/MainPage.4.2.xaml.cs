@@ -192,6 +192,10 @@ namespace BraleDex
         /// </summary>
         private void RenderVideosPage()
         {
+            if (!_videoStoreLoaded)
+            {
+                return;
+            }
             VideosList.Items.Clear();
             List<RecordedVideo> matches = FilterVideos(_videoStore.Videos).ToList();
             double itemWidth = _videosListViewMode ? Math.Max(360, VideosList.ActualWidth - 40) : 250;

@@ -81,14 +81,13 @@ public sealed partial class MainPage : Page
         _scanFrameReader.FrameArrived += ScanFrameReader_FrameArrived;
         var startStatus = await _scanFrameReader.StartAsync();
         // A reader that fails to start still leaves the preview running. Only scanning is lost.
-        if (startStatus != MediaFrameReaderStartStatus.Success)
-        {
-            CameraStatusText.Text = $"Scanner không khởi động được ({startStatus})";
-        }
+        var scannerWarning = startStatus != MediaFrameReaderStartStatus.Success
+            ? $" · Scanner không khởi động được ({startStatus})"
+            : "";
 
         AttachCameraPreviewPlayer();
         _cameraReady = true;
-        var statusText = $"Camera sáng {_previewResolutionText} (hỗ trợ tối đa {_cameraMaxResolutionText})";
+        var statusText = $"Camera sáng {_previewResolutionText} (hỗ trợ tối đa {_cameraMaxResolutionText}){scannerWarning}";
         SetCameraStatus(statusText, true, null);
     }
 

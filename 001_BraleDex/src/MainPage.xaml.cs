@@ -194,8 +194,8 @@ public sealed partial class MainPage : Page
                 .ToList();
             if (licenses.Count == 0)
             {
-                LicenseStatusText.Text = "Tài khoản chưa có license khả dụng.";
                 HydrateAccountFromCache();
+                LicenseStatusText.Text = "Tài khoản chưa có license khả dụng.";
                 return;
             }
 
