@@ -18,7 +18,7 @@ public sealed class ApiStubServer : IDisposable
         listener.Stop();
         BaseUrl = $"http://127.0.0.1:{port}/api";
 
-        var dll = Directory.GetFiles(Path.Combine(ProgramsTests.RepoRoot, "stubs", "ApiServer", "bin"), "ApiServer.dll", SearchOption.AllDirectories).First();
+        var dll = ProgramsTests.Built("stubs/ApiServer", "ApiServer.dll");
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         info.ArgumentList.Add(dll);
         info.ArgumentList.Add("--urls");

@@ -19,7 +19,7 @@ public class ProgramsTests
         return dir;
     }
 
-    private static string Built(string project, string exe) =>
+    internal static string Built(string project, string exe) =>
         Directory.GetFiles(Path.Combine(RepoRoot, project, "bin"), exe, SearchOption.AllDirectories).First();
 
     private static Process RunMono(string exe, params string[] args)

@@ -706,18 +706,14 @@ public sealed partial class MainPage : Page
 
     /// <summary>
     /// Reloads after the settings are saved, since the folder and retention may have changed.
-    /// Errors reach the caller.
+    /// It runs the same off-thread load as the first one. Errors reach the caller.
     /// </summary>
     private async Task ReloadVideoStoreAsync()
     {
         _isRefreshingVideos = true;
         try
         {
-            await Task.Run(() =>
-            {
-                _videoStore.Load();
-                RefreshVideoMetrics();
-            });
+            await LoadInitialVideoStoreAsync();
             RenderVideosPage();
             RenderRecentVideos();
         }
