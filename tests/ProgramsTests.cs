@@ -108,6 +108,37 @@ public class ProgramsTests
         Assert.Equal(root, File.ReadAllText(launched).Trim());
     }
 
+    /// <summary>A file that cannot be deleted (here immutable, as a running app's file is on Windows) stops the update.</summary>
+    [Fact]
+    public void UpdaterThatCannotDeleteAFileKeepsTheOldInstallation()
+    {
+        var root = TempDir();
+        var package = Path.Combine(root, "package");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(package, "source")).FullName, "app.txt"), "new");
+        File.WriteAllText(Path.Combine(package, "IxroVex.exe"), "new starter");
+        var zip = Path.Combine(root, "update.zip");
+        ZipFile.CreateFromDirectory(package, zip);
+        var target = Path.Combine(root, "target");
+        var source = Directory.CreateDirectory(Path.Combine(target, "source")).FullName;
+        File.WriteAllText(Path.Combine(target, "IxroVex.exe"), "old starter");
+        File.WriteAllText(Path.Combine(source, "app.txt"), "old");
+        var locked = Path.Combine(source, "locked.dll");
+        File.WriteAllText(locked, "in use");
+        Assert.Equal(0, ExitCode(Process.Start("chattr", $"+i \"{locked}\"")!));
+        try
+        {
+            var updater = RunMono(Built("003_part", "IxroVexUpdater.exe"), "--zip", zip, "--target", target, "--launch", Path.Combine(root, "launch.sh"));
+
+            Assert.Equal(1, CloseMessageBox(updater, "IxroVex Updater"));
+            Assert.Equal("old starter", File.ReadAllText(Path.Combine(target, "IxroVex.exe")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(source, "app.txt")));
+        }
+        finally
+        {
+            ExitCode(Process.Start("chattr", $"-i \"{locked}\"")!);
+        }
+    }
+
     [Fact]
     public void UpdaterWithoutArgumentsShowsAMessageAndFails() =>
         Assert.Equal(1, CloseMessageBox(RunMono(Built("003_part", "IxroVexUpdater.exe")), "IxroVex Updater"));

@@ -103,27 +103,44 @@ internal static class IxroVexUpdater
     private static void ReplaceDirectory(string sourceDir, string targetDir)
     {
         Directory.CreateDirectory(targetDir);
-        foreach (string file in Directory.GetFiles(targetDir))
+        // A file that cannot be deleted (the app still running) stops the deletion midway, so the
+        // old files are copied aside first and what was already deleted is put back.
+        string backupDir = Path.Combine(Path.GetTempPath(), "IxroVexBackup_" + Guid.NewGuid().ToString("N"));
+        CopyDirectory(targetDir, backupDir);
+        try
         {
-            File.Delete(file);
+            foreach (string file in Directory.GetFiles(targetDir))
+            {
+                File.Delete(file);
+            }
+            foreach (string dir in Directory.GetDirectories(targetDir))
+            {
+                Directory.Delete(dir, true);
+            }
         }
-        foreach (string dir in Directory.GetDirectories(targetDir))
+        catch
         {
-            Directory.Delete(dir, true);
+            CopyDirectory(backupDir, targetDir, false);
+            throw;
         }
         CopyDirectory(sourceDir, targetDir);
+        Directory.Delete(backupDir, true);
     }
 
-    private static void CopyDirectory(string sourceDir, string targetDir)
+    private static void CopyDirectory(string sourceDir, string targetDir, bool overwrite = true)
     {
         Directory.CreateDirectory(targetDir);
         foreach (string file in Directory.GetFiles(sourceDir))
         {
-            File.Copy(file, Path.Combine(targetDir, Path.GetFileName(file)), true);
+            string targetFile = Path.Combine(targetDir, Path.GetFileName(file));
+            if (overwrite || !File.Exists(targetFile))
+            {
+                File.Copy(file, targetFile, true);
+            }
         }
         foreach (string dir in Directory.GetDirectories(sourceDir))
         {
-            CopyDirectory(dir, Path.Combine(targetDir, Path.GetFileName(dir)));
+            CopyDirectory(dir, Path.Combine(targetDir, Path.GetFileName(dir)), overwrite);
         }
     }
 }
