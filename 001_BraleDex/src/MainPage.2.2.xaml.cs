@@ -321,7 +321,7 @@ public sealed partial class MainPage : Page
         var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
         package.SetText(value);
         Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-        if (sender is Button b && b.Content is TextBlock tb)
+        if (sender is Button b && b.Content is TextBlock tb && tb.Text != "Đã copy")
         {
             var originalText = tb.Text;
             tb.Text = "Đã copy";

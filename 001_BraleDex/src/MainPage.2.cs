@@ -695,7 +695,8 @@ public sealed partial class MainPage : Page
     /// A code is confirmed only after StableScanRequiredDetections reads of the same code
     /// (case-insensitive). Each read must come within 1500 ms of the previous one, and all must
     /// fall within 1500 ms of the first. With 3 required, reads at 0, 400 and 800 ms confirm at
-    /// 800. A different code or a gap over 1500 ms restarts the count at 1.
+    /// 800. A different code, a gap over 1500 ms or a read over 1500 ms after the first restarts
+    /// the count at 1.
     /// </summary>
     private bool ConfirmStableScan(string code, long nowTicks)
     {
@@ -707,7 +708,8 @@ public sealed partial class MainPage : Page
         }
 
         if (!string.Equals(code, _stableScanCandidate, StringComparison.OrdinalIgnoreCase) ||
-            nowTicks - _stableScanLastTicks > 1500)
+            nowTicks - _stableScanLastTicks > 1500 ||
+            nowTicks - _stableScanFirstTicks > 1500)
         {
             _stableScanCandidate = code;
             _stableScanCount = 1;

@@ -73,6 +73,11 @@ namespace BraleDex
             _pendingScanThumbnail = null;
             _scanRecordingGate.Reset();
             ScannedCodesList.Items.Clear();
+            // The other codes stay listed, as they stay stored and counted.
+            foreach (var code in _scannedCodes)
+            {
+                ScannedCodesList.Items.Add(CreateScannedCodeChip(code));
+            }
             CodeCountText.Text = $"{_scannedCodes.Count} mã";
         }
 
@@ -187,11 +192,12 @@ namespace BraleDex
                     var keyboardInput = Marshal.PtrToStructure<KbdLlHookStruct>(lParam);
                     if (TryGetHotkeyOption(keyboardInput.VirtualKeyCode, out var hotkeyOption)
                         && IsConfiguredHotkey(hotkeyOption.VirtualKey)
-                        && IsCurrentProcessForeground())
+                        && IsCurrentProcessForeground()
+                        && !IsTextInputFocused())
                     {
-                        // Hook callbacks run outside the UI dispatcher, so the handling is queued
-                        // onto it. Returning 1 swallows the key so other applications do not also
-                        // receive it.
+                        // The hook runs on the thread that installed it, so the focused element can
+                        // be read here; the handling is queued to keep the hook quick. Returning 1
+                        // swallows the key so other applications do not also receive it.
                         DispatcherQueue.TryEnqueue(() => TryHandleRecordingHotkey(hotkeyOption.VirtualKey));
                         return new IntPtr(1);
                     }
@@ -492,7 +498,11 @@ namespace BraleDex
                 }
             }
             
-            Interlocked.Exchange(ref _qrStopCountdownUntilTicks, 0);
+            // A deadline reset to 0 during the last step cancels the stop as well.
+            if (Interlocked.Exchange(ref _qrStopCountdownUntilTicks, 0) == 0)
+            {
+                return;
+            }
 
             if (_isRecording)
             {

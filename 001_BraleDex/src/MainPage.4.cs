@@ -259,7 +259,16 @@ public sealed partial class MainPage : Page
 
         try
         {
-            DetachCameraPreviewPlayer();
+            try
+            {
+                DetachCameraPreviewPlayer();
+            }
+            catch
+            {
+                // A player that fails to detach is dropped and must not keep the reader and the
+                // capture open.
+                _mediaPlayer = null;
+            }
             _scanFrameReader?.Dispose();
             _scanFrameReader = null;
             _mediaCapture?.Dispose();
@@ -606,7 +615,8 @@ public sealed partial class MainPage : Page
         }
 
         if (!string.Equals(code, _stableScanCandidate, StringComparison.OrdinalIgnoreCase) ||
-            nowTicks - _stableScanLastTicks > 1500)
+            nowTicks - _stableScanLastTicks > 1500 ||
+            nowTicks - _stableScanFirstTicks > 1500)
         {
             _stableScanCandidate = code;
             _stableScanCount = 1;
@@ -618,8 +628,6 @@ public sealed partial class MainPage : Page
 
         _stableScanCount++;
         _stableScanLastTicks = nowTicks;
-        // A run that outlives the 1500 ms window from its first detection is rejected but not
-        // reset. It resets on the next gap or code change.
         if (_stableScanCount < StableScanRequiredDetections || nowTicks - _stableScanFirstTicks > 1500)
         {
             return false;

@@ -236,7 +236,7 @@ public sealed partial class MainPage : Page
         private async void SelectFolder_Click(object sender, RoutedEventArgs e)
         {
             var picker = new FolderPicker();
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this.XamlRoot.ContentIslandEnvironment != null ? Microsoft.UI.Xaml.Window.Current : Microsoft.UI.Xaml.Window.Current));
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowInstance));
             picker.SuggestedStartLocation = PickerLocationId.Desktop;
             picker.FileTypeFilter.Add("*");
 

@@ -241,7 +241,7 @@ public sealed partial class MainPage : Page
             {
                 _activityStore.Add("update", "Có bản cập nhật " + latestVersion);
                 RenderActivityList();
-                var shouldUpdate = await ShowUpdateDialogAsync(updateInfo, latestVersion, currentVersion, changelog, downloadUrl);
+                var shouldUpdate = await ShowUpdateDialogAsync(updateInfo, currentVersion, latestVersion, changelog, downloadUrl);
                 if (shouldUpdate && IsHttpUrl(downloadUrl))
                     await DownloadAndInstallPortableUpdateAsync(downloadUrl);
             }
@@ -251,8 +251,8 @@ public sealed partial class MainPage : Page
                 RenderActivityList();
                 await ShowInfoDialogAsync("Phiên bản mới nhất",
                     string.IsNullOrWhiteSpace(message)
-                        ? "Bạn đang sử dụng phiên bản mới nhất: 2.0.6."
-                        : message + "\n\nPhiên bản hiện tại: 2.0.6");
+                        ? $"Bạn đang sử dụng phiên bản mới nhất: {CurrentAppVersion}."
+                        : message + $"\n\nPhiên bản hiện tại: {CurrentAppVersion}");
             }
         }
         catch (Exception ex)
@@ -376,6 +376,7 @@ public sealed partial class MainPage : Page
 
     private async void MainPage_Unloaded(object sender, RoutedEventArgs e)
     {
+        _hotkeyPollTimer.Stop();
         UnregisterLowLevelKeyboardHook();
         UnregisterWindowHotkeys();
         if (_isRecording) await StopRecordingAsync();
@@ -386,6 +387,7 @@ public sealed partial class MainPage : Page
 
     private void MainPage_Loaded(object sender, RoutedEventArgs e)
     {
+        _hotkeyPollTimer.Start();
         RegisterWindowHotkeys();
         RegisterLowLevelKeyboardHook();
     }
@@ -413,7 +415,10 @@ public sealed partial class MainPage : Page
 
     private async Task DownloadAndInstallPortableUpdateAsync(string downloadUrl)
     {
-        if (!TryGetPortableLayout(out var portableRoot, out var launcherPath, out var updaterPath))
+        // The update message carries no hash to check the archive against, so only an https link is
+        // downloaded and installed here; a plain http link is opened in the browser.
+        if (!TryGetPortableLayout(out var portableRoot, out var launcherPath, out var updaterPath)
+            || !downloadUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             OpenExternal(downloadUrl);
             return;

@@ -478,9 +478,10 @@ namespace BraleDex
             var package = new DataPackage();
             package.SetText(value);
             Clipboard.SetContent(package);
-            if (button.Content is TextBlock textBlock)
+            if (button.Content is TextBlock textBlock && textBlock.Text != "Đã copy")
             {
-                // The label shows a confirmation for 900 ms and then gets its previous text back.
+                // The label shows a confirmation for 900 ms and then gets its previous text back. A
+                // click during those 900 ms copies again and leaves the label to the first click.
                 string originalText = textBlock.Text;
                 textBlock.Text = "Đã copy";
                 await Task.Delay(900);

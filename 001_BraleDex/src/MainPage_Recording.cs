@@ -37,6 +37,11 @@ public sealed partial class MainPage
         _pendingScanThumbnail = null;
         _scanRecordingGate.Reset();
         ScannedCodesList.Items.Clear();
+        // The other codes stay listed, as they stay stored and counted.
+        foreach (var code in _scannedCodes)
+        {
+            ScannedCodesList.Items.Add(CreateScannedCodeChip(code));
+        }
         CodeCountText.Text = $"{_scannedCodes.Count} mã";
     }
 
@@ -165,7 +170,8 @@ public sealed partial class MainPage
             var data = Marshal.PtrToStructure<KbdLlHookStruct>(lParam);
             if (TryGetHotkeyOption(data.VirtualKeyCode, out var option) &&
                 IsConfiguredHotkey(option.VirtualKey) &&
-                IsCurrentProcessForeground())
+                IsCurrentProcessForeground() &&
+                !IsTextInputFocused())
             {
                 DispatcherQueue.TryEnqueue(() => TryHandleRecordingHotkey(option.VirtualKey));
                 // The key press is only queued to the UI dispatcher, so the hook returns quickly.
@@ -465,7 +471,11 @@ public sealed partial class MainPage
             }
         }
 
-        Interlocked.Exchange(ref _qrStopCountdownUntilTicks, 0L);
+        // A deadline reset to 0 during the last step cancels the stop as well.
+        if (Interlocked.Exchange(ref _qrStopCountdownUntilTicks, 0L) == 0)
+        {
+            return;
+        }
 
         if (_isRecording)
         {

@@ -84,7 +84,8 @@ public sealed class VideoStore
         if (!Directory.Exists(videosDir))
             return false;
 
-        var known = Videos.Select(video => Path.GetFullPath(video.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var known = Videos.Where(video => !string.IsNullOrWhiteSpace(video.Path))
+            .Select(video => Path.GetFullPath(video.Path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var changed = false;
         foreach (var file in Directory.EnumerateFiles(videosDir, "*.mp4"))
         {
