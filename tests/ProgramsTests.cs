@@ -66,7 +66,7 @@ public class ProgramsTests
     public void StarterStartsTheAppInItsSourceFolder()
     {
         var root = TempDir();
-        File.Copy(Built("001_BraleDex/launcher", "IxroVex.exe"), Path.Combine(root, "IxroVex.exe"));
+        File.Copy(Built("BraleDex/launcher", "IxroVex.exe"), Path.Combine(root, "IxroVex.exe"));
         WriteScript(Path.Combine(root, "source", "IxroVex.exe"), "pwd > ../started.txt");
 
         Assert.Equal(0, ExitCode(RunMono(Path.Combine(root, "IxroVex.exe"))));
@@ -79,7 +79,7 @@ public class ProgramsTests
     public void StarterWithoutTheAppShowsAMessageAndFails()
     {
         var root = TempDir();
-        File.Copy(Built("001_BraleDex/launcher", "IxroVex.exe"), Path.Combine(root, "IxroVex.exe"));
+        File.Copy(Built("BraleDex/launcher", "IxroVex.exe"), Path.Combine(root, "IxroVex.exe"));
 
         Assert.Equal(1, CloseMessageBox(RunMono(Path.Combine(root, "IxroVex.exe")), "IxroVex"));
     }
@@ -98,7 +98,7 @@ public class ProgramsTests
         var launch = Path.Combine(root, "launch.sh");
         WriteScript(launch, $"pwd > '{root}/launched.txt'");
 
-        var code = ExitCode(RunMono(Built("003_part", "IxroVexUpdater.exe"), "--zip", zip, "--target", target, "--launch", launch, "--pid", "999999"));
+        var code = ExitCode(RunMono(Built("IxroVexUpdater", "IxroVexUpdater.exe"), "--zip", zip, "--target", target, "--launch", launch, "--pid", "999999"));
 
         Assert.Equal(0, code);
         Assert.Equal("new", File.ReadAllText(Path.Combine(target, "source", "app.txt")));
@@ -127,7 +127,7 @@ public class ProgramsTests
         Assert.Equal(0, ExitCode(Process.Start("chattr", $"+i \"{locked}\"")!));
         try
         {
-            var updater = RunMono(Built("003_part", "IxroVexUpdater.exe"), "--zip", zip, "--target", target, "--launch", Path.Combine(root, "launch.sh"));
+            var updater = RunMono(Built("IxroVexUpdater", "IxroVexUpdater.exe"), "--zip", zip, "--target", target, "--launch", Path.Combine(root, "launch.sh"));
 
             Assert.Equal(1, CloseMessageBox(updater, "IxroVex Updater"));
             Assert.Equal("old starter", File.ReadAllText(Path.Combine(target, "IxroVex.exe")));
@@ -141,5 +141,5 @@ public class ProgramsTests
 
     [Fact]
     public void UpdaterWithoutArgumentsShowsAMessageAndFails() =>
-        Assert.Equal(1, CloseMessageBox(RunMono(Built("003_part", "IxroVexUpdater.exe")), "IxroVex Updater"));
+        Assert.Equal(1, CloseMessageBox(RunMono(Built("IxroVexUpdater", "IxroVexUpdater.exe")), "IxroVex Updater"));
 }

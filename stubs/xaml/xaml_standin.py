@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the WinUI XAML compiler, which is a Windows program and does not run here.
 
-Called by 001_BraleDex/BraleDex.csproj off Windows only, before compile:
+Called by BraleDex/BraleDex.csproj off Windows only, before compile:
     xaml_standin.py OUTPUT_DIR FILE.xaml [FILE.xaml ...]
 For each XAML file with an x:Class it writes OUTPUT_DIR/<name>.g.cs with what the real compiler
 gives the code-behind: a field for each x:Name, typed by its element, and InitializeComponent(),

@@ -8,6 +8,9 @@ namespace BraleDex
         {
             // AppTitleBar and RootFrame exist only after this call, so it runs first.
             InitializeComponent();
+
+            // Content is drawn into the title bar area, so the custom TitleBar is registered as
+            // the drag region.
             ExtendsContentIntoTitleBar = true;
             SetTitleBar(AppTitleBar);
             AppWindow.SetIcon("Assets/AppIcon.ico");
