@@ -24,12 +24,7 @@ using Windows.UI.Popups;
 using WinRT.Interop;
 using ZXing;
 using ZXing.Common;
-using WinRTColor = Windows.UI.Color;
-using WinRTRect = Windows.Foundation.Rect;
-using WinRTSize = Windows.Foundation.Size;
 using WinUIColor = Windows.UI.Color;
-using WinUIRect = Windows.Foundation.Rect;
-using WinUISize = Windows.Foundation.Size;
 
 namespace BraleDex
 {

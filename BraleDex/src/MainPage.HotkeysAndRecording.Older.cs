@@ -136,7 +136,7 @@ namespace BraleDex
             // The delegates are kept in fields so the garbage collector cannot reclaim them while
             // native code still holds their function pointers.
             _wndProcDelegate = WindowProc;
-            _enumChildWindowsProc = RegisterChildWindowHotkey;
+            _enumChildWindowsProc = HookChildWindow;
             HookWindow(_windowHandle);
             EnumChildWindows(_windowHandle, _enumChildWindowsProc, IntPtr.Zero);
             UpdateRegisteredCameraHotkeys();
@@ -240,7 +240,7 @@ namespace BraleDex
             _enumChildWindowsProc = null;
         }
 
-        private bool RegisterChildWindowHotkey(IntPtr hWnd, IntPtr lParam)
+        private bool HookChildWindow(IntPtr hWnd, IntPtr lParam)
         {
             HookWindow(hWnd);
             return true;

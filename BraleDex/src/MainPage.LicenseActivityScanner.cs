@@ -34,9 +34,9 @@ public sealed partial class MainPage : Page
             : "••••";
     }
 
-    private static string GetLicensePlanName(System.Text.Json.Nodes.JsonObject license)
+    private static string GetLicensePlanName(JsonObject license)
     {
-        if (license["package"] is System.Text.Json.Nodes.JsonObject package)
+        if (license["package"] is JsonObject package)
         {
             var packageName = FirstNonEmpty(package, "name", "title");
             if (!string.IsNullOrWhiteSpace(packageName))
@@ -51,7 +51,7 @@ public sealed partial class MainPage : Page
             : "Gói IxroVex";
     }
 
-    private static string GetLicenseDeviceUsage(System.Text.Json.Nodes.JsonObject license)
+    private static string GetLicenseDeviceUsage(JsonObject license)
     {
         var used = FirstNonEmpty(license, "used_devices", "activated_devices", "device_count");
         var max = FirstNonEmpty(license, "max_devices", "device_limit", "devices");
@@ -70,7 +70,7 @@ public sealed partial class MainPage : Page
         return "-";
     }
 
-    private static string GetLicenseDatesText(System.Text.Json.Nodes.JsonObject license)
+    private static string GetLicenseDatesText(JsonObject license)
     {
         var start = DisplayDate(FirstNonEmpty(license, "activated_at", "purchased_at", "created_at", "starts_at"));
         var end = DisplayDate(GetLicenseExpiryText(license));
@@ -190,7 +190,7 @@ public sealed partial class MainPage : Page
 
     private bool IsFreshCachedLicenseValid()
     {
-        if (_settings.Data["cachedLicenseData"] is not System.Text.Json.Nodes.JsonObject license)
+        if (_settings.Data["cachedLicenseData"] is not JsonObject license)
         {
             return false;
         }
@@ -204,10 +204,10 @@ public sealed partial class MainPage : Page
                    DateTimeOffset.UtcNow);
     }
 
-    private static bool IsDeviceNotRegistered(System.Text.Json.Nodes.JsonObject response)
+    private static bool IsDeviceNotRegistered(JsonObject response)
     {
         var topMessage = GetStringProperty(response, "message", "").ToLowerInvariant();
-        var nestedMessage = response["data"] is System.Text.Json.Nodes.JsonObject data
+        var nestedMessage = response["data"] is JsonObject data
             ? GetStringProperty(data, "message", "").ToLowerInvariant()
             : "";
 
@@ -224,7 +224,7 @@ public sealed partial class MainPage : Page
     /// A missing key, a null, or a value of another JSON type gives the fallback instead of
     /// throwing.
     /// </summary>
-    private static string GetStringProperty(System.Text.Json.Nodes.JsonObject source, string key, string fallback = "")
+    private static string GetStringProperty(JsonObject source, string key, string fallback = "")
     {
         try
         {
@@ -236,7 +236,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private static bool GetBoolProperty(System.Text.Json.Nodes.JsonObject source, string key, bool fallback)
+    private static bool GetBoolProperty(JsonObject source, string key, bool fallback)
     {
         try
         {
@@ -248,7 +248,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private static long GetLongProperty(System.Text.Json.Nodes.JsonObject source, string key, long fallback = 0)
+    private static long GetLongProperty(JsonObject source, string key, long fallback = 0)
     {
         try
         {

@@ -264,7 +264,7 @@ namespace BraleDex
 
             // Only the first non-empty of these fields is used as the role.
             string role = FirstNonEmpty(member, "role", "user_role", "type", "account_type");
-            return string.Join(' ', role).Contains("admin", StringComparison.OrdinalIgnoreCase);
+            return role.Contains("admin", StringComparison.OrdinalIgnoreCase);
         }
 
         private void SetAccountLicenseBadge(string text, bool valid, LicenseExpiryLevel expiryLevel = LicenseExpiryLevel.None)

@@ -366,9 +366,9 @@ public sealed partial class MainPage : Page
     /// </summary>
     private (int quality, string capReason) ResolveEffectiveVideoQuality()
     {
-        var desired = _settings.GetInt("videoQuality", 2160);
+        var desired = _settings.GetInt("videoQuality", MaxRecordingQuality);
         NormalizeQuality(desired, out desired);
-        var cameraMax = _cameraReady ? _cameraMaxQuality : 2160;
+        var cameraMax = _cameraReady ? _cameraMaxQuality : MaxRecordingQuality;
         var licenseMax = GetLicenseMaxQuality();
         var effective = Math.Min(desired, Math.Min(cameraMax, licenseMax));
         var reasons = new List<string>();
@@ -633,9 +633,9 @@ public sealed partial class MainPage : Page
         _settings.VideoPath = string.IsNullOrWhiteSpace(VideoPathDisplay.Text) ? _settings.VideoPath : VideoPathDisplay.Text;
         // Rounded, then clamped: 0.4 becomes 1 and 400 becomes 365.
         _settings.SetNumber("retentionDays", Math.Clamp((int)Math.Round(RetentionDaysInput.Value), 1, 365));
-        var selectedQuality = GetSelectedTagInt(VideoQualitySelect, 2160);
+        var selectedQuality = GetSelectedTagInt(VideoQualitySelect, MaxRecordingQuality);
         NormalizeQuality(selectedQuality, out selectedQuality);
-        var cameraMax = _cameraReady ? _cameraMaxQuality : 2160;
+        var cameraMax = _cameraReady ? _cameraMaxQuality : MaxRecordingQuality;
         var licenseMax = GetLicenseMaxQuality();
         // The stored quality is capped by camera and license at save time, so videoQuality never
         // holds a value above those caps.
@@ -769,7 +769,7 @@ public sealed partial class MainPage : Page
         VideoPathDisplay.Text = _settings.VideoPath;
         RetentionDaysInput.Value = _settings.GetInt("retentionDays", 30);
         UpdateVideoQualityOptions();
-        SelectByTag(VideoQualitySelect, _settings.GetInt("videoQuality", 2160).ToString());
+        SelectByTag(VideoQualitySelect, _settings.GetInt("videoQuality", MaxRecordingQuality).ToString());
         ImageQualitySlider.Value = _settings.GetDouble("imageQuality", 0.9);
         SelectByTag(VideoFormatSelect, _settings.GetString("videoFormat", "mp4"));
         VideoBitrateSlider.Value = _settings.GetInt("videoBitrate", 50);
@@ -797,170 +797,170 @@ public sealed partial class MainPage : Page
         ToastNotification.IsOpen = true;
         _toastTimer.Start();
     }
-        private void ToastTimer_Tick(object? sender, object e)
+    private void ToastTimer_Tick(object? sender, object e)
+    {
+        _toastTimer.Stop();
+        ToastNotification.IsOpen = false;
+    }
+    private void UpdateSliderLabels()
+    {
+        if (ImageQualityValue != null)
         {
-            _toastTimer.Stop();
-            ToastNotification.IsOpen = false;
+            ImageQualityValue.Text = $"{Math.Round(ImageQualitySlider.Value * 100)}%";
         }
-        private void UpdateSliderLabels()
+
+        if (VideoBitrateValue != null)
         {
-            if (ImageQualityValue != null)
+            VideoBitrateValue.Text = $"{Math.Round(VideoBitrateSlider.Value)} Mbps";
+        }
+    }
+    private void UpdateHotkeyBadges()
+    {
+        // The settings are reloaded from storage so the badges show the persisted hotkeys
+        // rather than unsaved edits.
+        _settings.Load();
+        if (CanUseRecordingHotkeys())
+        {
+            StartHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStart", " "));
+            StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 146, 64, 14));
+            StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+            StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 253, 215, 170));
+
+            StopHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStop", "Enter"));
+            StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 153, 27, 27));
+            StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+            StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 254, 202, 202));
+        }
+        else
+        {
+            StartHotkeyBadgeText.Text = "Tắt";
+            StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
+            StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
+            StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
+
+            StopHotkeyBadgeText.Text = "Tắt";
+            StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
+            StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
+            StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
+        }
+    }
+
+    private void UpdateVideoQualityOptions()
+    {
+        // The current selection is read before the labels are rewritten. When nothing is
+        // selected, the stored setting is used instead.
+        var savedValue = GetSelectedTagString(VideoQualitySelect, _settings.GetInt("videoQuality", MaxRecordingQuality).ToString());
+        var licenseLimit = GetLicenseMaxQuality();
+        var cameraLimit = _cameraReady ? _cameraMaxQuality : MaxRecordingQuality;
+
+        foreach (var item in VideoQualitySelect.Items.OfType<ComboBoxItem>())
+        {
+            // Items whose tag is not a number are left unchanged.
+            if (!int.TryParse(item.Tag?.ToString(), out var quality)) continue;
+
+            var reasons = new List<string>();
+            if (quality > cameraLimit) reasons.Add("camera không hỗ trợ");
+            if (quality > licenseLimit) reasons.Add("cần nâng cấp license");
+            item.IsEnabled = reasons.Count == 0;
+            item.Content = reasons.Count == 0
+                ? FormatQualityLabel(quality)
+                : $"{FormatQualityLabel(quality)} - {string.Join(", ", reasons)}";
+        }
+
+        SelectByTag(VideoQualitySelect, savedValue);
+        // If the previous choice is now above a limit, the selection falls to the highest
+        // value both the camera and the license allow.
+        if (VideoQualitySelect.SelectedItem is ComboBoxItem selected && !selected.IsEnabled)
+        {
+            var fallback = Math.Min(cameraLimit, licenseLimit);
+            SelectByTag(VideoQualitySelect, fallback.ToString());
+        }
+    }
+    private static string FormatHotkey(string hotkey)
+    {
+        // A value that matches no known hotkey option is shown as Space.
+        return GetHotkeyOption(hotkey)?.Label ?? "Space";
+    }
+    private void PopulateHotkeyComboBoxes()
+    {
+        PopulateHotkeyComboBox(HotkeyStartSelect);
+        PopulateHotkeyComboBox(HotkeyStopSelect);
+    }
+    private static void PopulateHotkeyComboBox(ComboBox comboBox)
+    {
+        // The items are added only once, so repeated loads of the settings do not duplicate
+        // the options.
+        if (comboBox.Items.Count > 0) return;
+        foreach (var option in HotkeyOptions)
+        {
+            comboBox.Items.Add(new ComboBoxItem { Content = option.Label, Tag = option.Value });
+        }
+    }
+
+    /// <summary>
+    /// When no tag matches, the first item is selected, or nothing if the box is empty, so a
+    /// stale stored value never leaves the selection unchanged.
+    /// </summary>
+    private static void SelectByTag(ComboBox comboBox, string tag)
+    {
+        foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
+        {
+            if ((item.Tag?.ToString() ?? "") == tag)
             {
-                ImageQualityValue.Text = $"{Math.Round(ImageQualitySlider.Value * 100)}%";
-            }
-
-            if (VideoBitrateValue != null)
-            {
-                VideoBitrateValue.Text = $"{Math.Round(VideoBitrateSlider.Value)} Mbps";
-            }
-        }
-        private void UpdateHotkeyBadges()
-        {
-            // The settings are reloaded from storage so the badges show the persisted hotkeys
-            // rather than unsaved edits.
-            _settings.Load();
-            if (CanUseRecordingHotkeys())
-            {
-                StartHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStart", " "));
-                StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 146, 64, 14));
-                StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
-                StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 253, 215, 170));
-
-                StopHotkeyBadgeText.Text = FormatHotkey(_settings.GetString("hotkeyStop", "Enter"));
-                StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 153, 27, 27));
-                StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
-                StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 254, 202, 202));
-            }
-            else
-            {
-                StartHotkeyBadgeText.Text = "Tắt";
-                StartHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
-                StartHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
-                StartHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
-
-                StopHotkeyBadgeText.Text = "Tắt";
-                StopHotkeyBadgeText.Foreground = new SolidColorBrush(Color.FromArgb(255, 156, 163, 175));
-                StopHotkeyBadgeBorder.Background = new SolidColorBrush(Color.FromArgb(255, 243, 244, 246));
-                StopHotkeyBadgeBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 209, 213, 219));
-            }
-        }
-        
-        private void UpdateVideoQualityOptions()
-        {
-            // The current selection is read before the labels are rewritten. When nothing is
-            // selected, the stored setting is used instead.
-            var savedValue = GetSelectedTagString(VideoQualitySelect, _settings.GetInt("videoQuality", MaxRecordingQuality).ToString());
-            var licenseLimit = GetLicenseMaxQuality();
-            var cameraLimit = _cameraReady ? _cameraMaxQuality : MaxRecordingQuality;
-
-            foreach (var item in VideoQualitySelect.Items.OfType<ComboBoxItem>())
-            {
-                // Items whose tag is not a number are left unchanged.
-                if (!int.TryParse(item.Tag?.ToString(), out var quality)) continue;
-
-                var reasons = new List<string>();
-                if (quality > cameraLimit) reasons.Add("camera không hỗ trợ");
-                if (quality > licenseLimit) reasons.Add("cần nâng cấp license");
-                item.IsEnabled = reasons.Count == 0;
-                item.Content = reasons.Count == 0
-                    ? FormatQualityLabel(quality)
-                    : $"{FormatQualityLabel(quality)} - {string.Join(", ", reasons)}";
-            }
-
-            SelectByTag(VideoQualitySelect, savedValue);
-            // If the previous choice is now above a limit, the selection falls to the highest
-            // value both the camera and the license allow.
-            if (VideoQualitySelect.SelectedItem is ComboBoxItem selected && !selected.IsEnabled)
-            {
-                var fallback = Math.Min(cameraLimit, licenseLimit);
-                SelectByTag(VideoQualitySelect, fallback.ToString());
-            }
-        }
-        private static string FormatHotkey(string hotkey)
-        {
-            // A value that matches no known hotkey option is shown as Space.
-            return GetHotkeyOption(hotkey)?.Label ?? "Space";
-        }
-        private void PopulateHotkeyComboBoxes()
-        {
-            PopulateHotkeyComboBox(HotkeyStartSelect);
-            PopulateHotkeyComboBox(HotkeyStopSelect);
-        }
-        private static void PopulateHotkeyComboBox(ComboBox comboBox)
-        {
-            // The items are added only once, so repeated loads of the settings do not duplicate
-            // the options.
-            if (comboBox.Items.Count > 0) return;
-            foreach (var option in HotkeyOptions)
-            {
-                comboBox.Items.Add(new ComboBoxItem { Content = option.Label, Tag = option.Value });
+                comboBox.SelectedItem = item;
+                return;
             }
         }
 
-        /// <summary>
-        /// When no tag matches, the first item is selected, or nothing if the box is empty, so a
-        /// stale stored value never leaves the selection unchanged.
-        /// </summary>
-        private static void SelectByTag(ComboBox comboBox, string tag)
-        {
-            foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
-            {
-                if ((item.Tag?.ToString() ?? "") == tag)
-                {
-                    comboBox.SelectedItem = item;
-                    return;
-                }
-            }
+        comboBox.SelectedIndex = comboBox.Items.Count > 0 ? 0 : -1;
+    }
 
-            comboBox.SelectedIndex = comboBox.Items.Count > 0 ? 0 : -1;
+    private static string GetSelectedTagString(ComboBox comboBox, string fallback)
+    {
+        return (comboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? fallback;
+    }
+
+    private static int GetSelectedTagInt(ComboBox comboBox, int fallback)
+    {
+        // A tag that is missing or not numeric returns the fallback.
+        return int.TryParse(GetSelectedTagString(comboBox, fallback.ToString()), out var value) ? value : fallback;
+    }
+
+    private void ShowLoginError(string message)
+    {
+        LoginErrorText.Text = message;
+        LoginErrorBox.Visibility = Visibility.Visible;
+    }
+
+    private void HideLoginError()
+    {
+        LoginErrorText.Text = "";
+        LoginErrorBox.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Only timeout and connection failures, matched by their message text, are replaced with a
+    /// network hint. All other errors are shown as they are.
+    /// </summary>
+    private static string ToFriendlyLoginError(Exception ex)
+    {
+        var message = ex.Message;
+        var lower = message.ToLowerInvariant();
+
+        if (lower.Contains("timed out") ||
+            lower.Contains("connection attempt failed") ||
+            lower.Contains("failed to respond"))
+        {
+            return "Không thể kết nối tới máy chủ IxroVex. Vui lòng kiểm tra mạng rồi thử lại.";
         }
 
-        private static string GetSelectedTagString(ComboBox comboBox, string fallback)
-        {
-            return (comboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? fallback;
-        }
-
-        private static int GetSelectedTagInt(ComboBox comboBox, int fallback)
-        {
-            // A tag that is missing or not numeric returns the fallback.
-            return int.TryParse(GetSelectedTagString(comboBox, fallback.ToString()), out var value) ? value : fallback;
-        }
-
-        private void ShowLoginError(string message)
-        {
-            LoginErrorText.Text = message;
-            LoginErrorBox.Visibility = Visibility.Visible;
-        }
-
-        private void HideLoginError()
-        {
-            LoginErrorText.Text = "";
-            LoginErrorBox.Visibility = Visibility.Collapsed;
-        }
-
-        /// <summary>
-        /// Only timeout and connection failures, matched by their message text, are replaced with a
-        /// network hint. All other errors are shown as they are.
-        /// </summary>
-        private static string ToFriendlyLoginError(Exception ex)
-        {
-            var message = ex.Message;
-            var lower = message.ToLowerInvariant();
-
-            if (lower.Contains("timed out") ||
-                lower.Contains("connection attempt failed") ||
-                lower.Contains("failed to respond"))
-            {
-                return "Không thể kết nối tới máy chủ IxroVex. Vui lòng kiểm tra mạng rồi thử lại.";
-            }
-
-            return message;
-        }
-        private static IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong)
-        {
-            // An 8-byte IntPtr means a 64-bit process, which uses the pointer-sized entry point.
-            // The 32-bit path narrows the value to int.
-            if (IntPtr.Size == 8) return SetWindowLongPtr64(hWnd, index, newLong);
-            return new IntPtr(SetWindowLong32(hWnd, index, newLong.ToInt32()));
-        }
+        return message;
+    }
+    private static IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong)
+    {
+        // An 8-byte IntPtr means a 64-bit process, which uses the pointer-sized entry point.
+        // The 32-bit path narrows the value to int.
+        if (IntPtr.Size == 8) return SetWindowLongPtr64(hWnd, index, newLong);
+        return new IntPtr(SetWindowLong32(hWnd, index, newLong.ToInt32()));
+    }
 }

@@ -109,7 +109,7 @@ public sealed partial class MainPage
         }
 
         _wndProcDelegate = WindowProc;
-        _enumChildWindowsProc = RegisterChildWindowHotkey;
+        _enumChildWindowsProc = HookChildWindow;
         HookWindow(_windowHandle);
         // Keyboard messages go to the focused child window, so every child window is subclassed as
         // well, not just the top-level one.
@@ -212,7 +212,7 @@ public sealed partial class MainPage
         _enumChildWindowsProc = null;
     }
 
-    private bool RegisterChildWindowHotkey(IntPtr hWnd, IntPtr lParam)
+    private bool HookChildWindow(IntPtr hWnd, IntPtr lParam)
     {
         HookWindow(hWnd);
         return true;
@@ -449,14 +449,14 @@ public sealed partial class MainPage
     {
         var deadline = Interlocked.Read(ref _qrStopCountdownUntilTicks);
         var remainingMs = deadline - Environment.TickCount64;
-        const int totalSeconds = 5;
+        const int steps = 5;
         if (remainingMs > 0)
         {
             // The remaining time is split into five steps. For example, 5000 ms left gives 1000 ms
             // per step. If the deadline has already passed, the recording stops without a
             // countdown.
-            var stepDelay = remainingMs / totalSeconds;
-            for (var second = totalSeconds; second > 0; second--)
+            var stepDelay = remainingMs / steps;
+            for (var step = steps; step > 0; step--)
             {
                 // The countdown is abandoned once recording has ended or the deadline has been set
                 // to 0 elsewhere.
@@ -466,7 +466,7 @@ public sealed partial class MainPage
                     return;
                 }
 
-                SetCameraStatus($"Đã quét lại mã: {triggerCode}. Dừng quay sau {second}...", true, _resourceLoader.GetString("CameraStateRecording"));
+                SetCameraStatus($"Đã quét lại mã: {triggerCode}. Dừng quay sau {step}...", true, _resourceLoader.GetString("CameraStateRecording"));
                 await Task.Delay((int)stepDelay);
             }
         }
