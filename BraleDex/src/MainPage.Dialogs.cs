@@ -1,29 +1,8 @@
 using BraleDex.Services;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Input;
-using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Shapes;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Devices.Enumeration;
-using Windows.Graphics.Imaging;
-using Windows.Media;
-using Windows.Media.Capture;
-using Windows.Media.Capture.Frames;
-using Windows.Storage;
-using Windows.Storage.AccessCache;
-using Windows.Storage.Pickers;
-using Windows.UI.Popups;
-using WinRT.Interop;
-using ZXing;
-using ZXing.Common;
 using WinUIColor = Windows.UI.Color;
 
 namespace BraleDex

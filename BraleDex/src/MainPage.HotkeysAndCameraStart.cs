@@ -1,7 +1,4 @@
 using Microsoft.UI.Xaml.Controls;
-using System;
-using System.Linq;
-using System.Threading.Tasks;
 using Windows.Media.Capture.Frames;
 using Windows.Storage.FileProperties;
 using Windows.System;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json.Nodes;
 using BraleDex.Services;
@@ -7,10 +6,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.Graphics.Imaging;
-using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.Core;
-using Windows.Media.MediaProperties;
 using Windows.Media.Playback;
 
 namespace BraleDex;

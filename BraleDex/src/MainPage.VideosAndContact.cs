@@ -1,24 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json.Nodes;
-using System.Threading.Tasks;
 using BraleDex.Services;
-using Microsoft.UI;
 using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Foundation;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 using Color = Windows.UI.Color;
-using Image = Microsoft.UI.Xaml.Controls.Image;
 using ToolTipService = Microsoft.UI.Xaml.Controls.ToolTipService;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 

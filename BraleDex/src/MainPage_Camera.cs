@@ -1,24 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Text;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Windows.Media.Playback;
-using Windows.Foundation;
-using Windows.Graphics.Capture;
-using Windows.Graphics.Imaging;
-using Windows.Security.Credentials;
-using Windows.Storage;
-using Windows.Storage.Streams;
 using Windows.UI;
-using WinRT.Interop;
-using BraleDex.Services;
-using ZXing;
-using ZXing.Common;
-using Windows.System;
 
 namespace BraleDex;
 

@@ -2,17 +2,9 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using BraleDex.Services;
 using System.Runtime.InteropServices;
-using Windows.Foundation;
-using Windows.Graphics.Capture;
-using Windows.Graphics.Imaging;
 using Windows.System;
-using Windows.UI;
 using WinRT.Interop;
-using Windows.Storage;
-using Windows.Storage.Streams;
 
 namespace BraleDex;
 
