@@ -119,13 +119,11 @@ public sealed partial class MainPage : Page
                     timestampRenderError = timestampEx.Message;
                 }
             }
-            var extension = ".mp4";
-            var videoBaseName = BuildRecordingBaseName();
             try
             {
                 // If the name already exists, a unique variant is used. A failed rename keeps
                 // the current name.
-                await file.RenameAsync(videoBaseName + extension, NameCollisionOption.GenerateUniqueName);
+                await file.RenameAsync(BuildRecordingBaseName() + ".mp4", NameCollisionOption.GenerateUniqueName);
             }
             catch
             {

@@ -114,15 +114,13 @@ public sealed partial class MainPage
         grid.Children.Add(actionStack);
 
         // The item's Tag holds the video so handlers can read it from the item.
-        var item = new ListViewItem
+        return new ListViewItem
         {
             Tag = video,
             Padding = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Content = grid,
         };
-
-        return item;
     }
 
     /// <summary>
